@@ -150,18 +150,11 @@ namespace BLogSaver
 			
 			if (contentType.IndexOf("audio/mpeg") != -1)
 			{
-				if (uri.IsFile)
+				string fileName = uri.AbsolutePath;
+				int j = fileName.LastIndexOf('.');
+				if (j != -1)
 				{
-					int i = uri.PathAndQuery.IndexOf('?');
-					if (i != -1)
-					{
-						string fileName = uri.PathAndQuery.Substring(0, i);
-						int j = fileName.LastIndexOf('.');
-						if (j != -1)
-						{
-							return fileName.Substring(j);
-						}
-					}
+					return fileName.Substring(j);
 				}
 				return ".mp3";
 			}
@@ -171,17 +164,12 @@ namespace BLogSaver
 			if (contentType.IndexOf("text/html")!=-1) return ".html";
 
 			//其他无法识别的类型，尝试使用url中自带的文件扩展名
-			if (uri.IsFile)
 			{
-				int i = uri.PathAndQuery.IndexOf('?');
-				if (i != -1)
+				string fileName = uri.AbsolutePath;
+				int j = fileName.LastIndexOf('.');
+				if (j != -1)
 				{
-					string fileName = uri.PathAndQuery.Substring(0, i);
-					int j = fileName.LastIndexOf('.');
-					if (j != -1)
-					{
-						return fileName.Substring(j);
-					}
+					return fileName.Substring(j);
 				}
 			}
 			return ".tmp";
