@@ -35,11 +35,6 @@ namespace BLogSaver.Tests
 			pages[path] = (status, type, body, location);
 		}
 
-		public void Page(string path, string text)
-		{
-			Page(path, "text/html", Encoding.UTF8.GetBytes(text));
-		}
-
 		async Task Serve()
 		{
 			while (true)
@@ -74,6 +69,7 @@ namespace BLogSaver.Tests
 		const string Page = "<title>T</title>\n<div id=a>x<div id=b>MID\nEND</div>y</div>";
 		readonly TestServer server = new TestServer();
 		readonly string folder = Directory.CreateTempSubdirectory().FullName;
+		string PageUrl => server.Url + "p.html";
 
 		public void Dispose()
 		{
@@ -91,9 +87,9 @@ namespace BLogSaver.Tests
 		{
 			byte[] body = Encoding.UTF8.GetBytes("博客 café");
 			server.Page("/p.html", "text/html", body);
-			Assert.Equal("博客 café", Downloader.DownloadText(server.Url + "p.html", Encoding.UTF8));
-			Assert.Equal(Encoding.Latin1.GetString(body), Downloader.DownloadText(server.Url + "p.html", Encoding.Latin1));
-			Assert.Equal(Encoding.Default.GetString(body), Downloader.DownloadText(server.Url + "p.html", (Encoding)null));
+			Assert.Equal("博客 café", Downloader.DownloadText(PageUrl, Encoding.UTF8));
+			Assert.Equal(Encoding.Latin1.GetString(body), Downloader.DownloadText(PageUrl, Encoding.Latin1));
+			Assert.Equal(Encoding.Default.GetString(body), Downloader.DownloadText(PageUrl, (Encoding)null));
 		}
 
 		[Fact]
@@ -101,35 +97,35 @@ namespace BLogSaver.Tests
 		{
 			ApplicationException text = Assert.Throws<ApplicationException>(() => Downloader.DownloadText(server.Url + "missing", Encoding.UTF8));
 			Assert.IsType<WebException>(text.InnerException);
-			ApplicationException obj = Assert.Throws<ApplicationException>(() => Downloader.DownloadObject("missing.png", server.Url + "p.html", folder));
+			ApplicationException obj = Assert.Throws<ApplicationException>(() => Downloader.DownloadObject("missing.png", PageUrl, folder));
 			Assert.IsType<WebException>(obj.InnerException);
 		}
 
 		[Fact]
 		public void DownloadText_Regex_ReturnsGroupOneAcrossLines_NoMatchOrNoGroupThrows()
 		{
-			server.Page("/p.html", Page);
-			Assert.Equal("MID\nEND", Downloader.DownloadText(server.Url + "p.html", "<div id=b>(.*?)</div>", Encoding.UTF8));
-			Assert.Throws<ApplicationException>(() => Downloader.DownloadText(server.Url + "p.html", "<span>(.*)</span>", Encoding.UTF8));
-			Assert.Throws<ApplicationException>(() => Downloader.DownloadText(server.Url + "p.html", "<title>.*</title>", Encoding.UTF8));
+			server.Page("/p.html", "text/html", Encoding.UTF8.GetBytes(Page));
+			Assert.Equal("MID\nEND", Downloader.DownloadText(PageUrl, "<div id=b>(.*?)</div>", Encoding.UTF8));
+			Assert.Throws<ApplicationException>(() => Downloader.DownloadText(PageUrl, "<span>(.*)</span>", Encoding.UTF8));
+			Assert.Throws<ApplicationException>(() => Downloader.DownloadText(PageUrl, "<title>.*</title>", Encoding.UTF8));
 		}
 
 		[Fact]
 		public void DownloadText_Patterns_FirstMatchWithGroupWins_NoneThrows()
 		{
-			server.Page("/p.html", Page);
+			server.Page("/p.html", "text/html", Encoding.UTF8.GetBytes(Page));
 			string[] patterns = { "<span>(.*)</span>", "<title>.*</title>", "<title>(.*)</title>", "<div id=b>(.*?)</div>" };
-			Assert.Equal("T", Downloader.DownloadText(server.Url + "p.html", patterns, Encoding.UTF8));
-			Assert.Throws<ApplicationException>(() => Downloader.DownloadText(server.Url + "p.html", new[] { "<span>(.*)</span>", "<title>.*</title>" }, Encoding.UTF8));
+			Assert.Equal("T", Downloader.DownloadText(PageUrl, patterns, Encoding.UTF8));
+			Assert.Throws<ApplicationException>(() => Downloader.DownloadText(PageUrl, new[] { "<span>(.*)</span>", "<title>.*</title>" }, Encoding.UTF8));
 		}
 
 		[Fact]
 		public void DownloadText_Keywords_CutsFromLastBeginKeptToLastEndLeftOut_InListedOrder()
 		{
-			server.Page("/p.html", Page);
+			server.Page("/p.html", "text/html", Encoding.UTF8.GetBytes(Page));
 			string[] begin = { "id=a", "<div" };
 			string[] end = { "y</div>", "</div>" };
-			Assert.Equal("<div id=b>MID\nEND", Downloader.DownloadText(server.Url + "p.html", begin, end, Encoding.UTF8));
+			Assert.Equal("<div id=b>MID\nEND", Downloader.DownloadText(PageUrl, begin, end, Encoding.UTF8));
 		}
 
 		[Fact]
@@ -138,11 +134,11 @@ namespace BLogSaver.Tests
 			byte[] body = Encoding.Latin1.GetBytes("<p>café</p>");
 			server.Page("/p.html", "text/html", body);
 			DownloadConfig config = new DownloadConfig();
-			Assert.Equal(Encoding.Default.GetString(body), Downloader.DownloadText(server.Url + "p.html", config));
+			Assert.Equal(Encoding.Default.GetString(body), Downloader.DownloadText(PageUrl, config));
 			config.BeginKeywords = new[] { "<p>" };
 			config.EndKeywords = new[] { "</p>" };
 			config.ContentEncoding = Encoding.Latin1;
-			Assert.Equal("<p>café", Downloader.DownloadText(server.Url + "p.html", config));
+			Assert.Equal("<p>café", Downloader.DownloadText(PageUrl, config));
 		}
 
 		[Fact]
@@ -188,7 +184,7 @@ namespace BLogSaver.Tests
 			foreach (var (url, type, extension) in cases)
 			{
 				server.Page("/" + url.Split('?')[0], type, new byte[] { 1 });
-				HtmlObject hy = Downloader.DownloadObject(url, server.Url + "p.html", folder);
+				HtmlObject hy = Downloader.DownloadObject(url, PageUrl, folder);
 				Assert.Equal(Md5(url) + extension, hy.LocalFileInfo.Name);
 			}
 		}
