@@ -183,7 +183,7 @@ namespace BLogSaver
 			index = baseUrl.LastIndexOfAny("/\\".ToCharArray());
 			// A base url with no slash is used whole as the directory, with "/" appended.
 			string absolutePath = (index == -1) ? baseUrl + "/" : baseUrl.Substring(0, index + 1);
-			string url2 = (url.ToLower().StartsWith(@"http://")) ? url : absolutePath + url;
+			string url2 = (url.ToLower().StartsWith(@"http://")) ? url : new Uri(new Uri(absolutePath), url).AbsoluteUri;
 		
 			HttpWebResponse response = null;
 			HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(url2);
@@ -209,7 +209,7 @@ namespace BLogSaver
 				hy.LocalFileInfo = fi;
 				hy.ContentType = response.ContentType;
 				
-				using (FileStream fs = fi.OpenWrite())
+				using (FileStream fs = fi.Create())
 				{
 					Stream httpReader = response.GetResponseStream();
 					byte[] chunk = new byte[1024 * 10];

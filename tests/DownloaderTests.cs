@@ -142,7 +142,7 @@ namespace BLogSaver.Tests
 		}
 
 		[Fact]
-		public void DownloadObject_SavesRelativeUrlUnderHashedNameWithTypeExtension()
+		public void DownloadObject_SavesRelativeUrlUnderHashedNameWithTypeExtension_ReplacingOldFile_RootRelativeFromHost()
 		{
 			byte[] body = new byte[25000];
 			new Random(1).NextBytes(body);
@@ -152,6 +152,12 @@ namespace BLogSaver.Tests
 			Assert.Equal(body, File.ReadAllBytes(hy.LocalFileInfo.FullName));
 			Assert.Equal("Image/JPEG; name=a", hy.ContentType);
 			Assert.Equal(server.Url + "blog/post.html", server.LastReferer);
+			server.Page("/blog/Img/A.jpg", "image/jpeg", new byte[] { 5 });
+			hy = Downloader.DownloadObject("Img/A.jpg", server.Url + "blog/post.html", folder);
+			Assert.Equal(new byte[] { 5 }, File.ReadAllBytes(hy.LocalFileInfo.FullName));
+			server.Page("/top.gif", "image/gif", new byte[] { 6 });
+			hy = Downloader.DownloadObject("/top.gif", server.Url + "blog/post.html", folder);
+			Assert.Equal(new byte[] { 6 }, File.ReadAllBytes(hy.LocalFileInfo.FullName));
 		}
 
 		[Fact]
