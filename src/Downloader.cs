@@ -177,16 +177,16 @@ namespace BLogSaver
 		
 		public static HtmlObject DownloadObject(string url, string baseUrl, string localPath, string fileExtension)
 		{
-			HtmlObject hy = new HtmlObject();
+			HtmlObject htmlObject = new HtmlObject();
 			int index = -1;
 
 			index = baseUrl.LastIndexOfAny("/\\".ToCharArray());
 			// A base url with no slash is used whole as the directory, with "/" appended.
 			string absolutePath = (index == -1) ? baseUrl + "/" : baseUrl.Substring(0, index + 1);
-			string url2 = (url.ToLower().StartsWith(@"http://")) ? url : new Uri(new Uri(absolutePath), url).AbsoluteUri;
+			string absoluteUrl = (url.ToLower().StartsWith(@"http://")) ? url : new Uri(new Uri(absolutePath), url).AbsoluteUri;
 		
 			HttpWebResponse response = null;
-			HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(url2);
+			HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(absoluteUrl);
 			request.Method = "GET";
 			request.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; )";
 			request.Referer = baseUrl;
@@ -206,8 +206,8 @@ namespace BLogSaver
 
 				FileInfo fi = new FileInfo(
 					Path.Combine(localPath, Welvato.Utils.StringUtil.GetMD5HashedString(url.ToLower()) + fileExtension) );
-				hy.LocalFileInfo = fi;
-				hy.ContentType = response.ContentType;
+				htmlObject.LocalFileInfo = fi;
+				htmlObject.ContentType = response.ContentType;
 				
 				using (FileStream fs = fi.Create())
 				{
@@ -220,7 +220,7 @@ namespace BLogSaver
 					}
 				}
 
-				return hy;
+				return htmlObject;
 			}
 			catch (Exception ex)
 			{
