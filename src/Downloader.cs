@@ -178,9 +178,8 @@ namespace BLogSaver
 		public static HtmlObject DownloadObject(string url, string baseUrl, string localPath, string fileExtension)
 		{
 			HtmlObject htmlObject = new HtmlObject();
-			int index = -1;
 
-			index = baseUrl.LastIndexOfAny("/\\".ToCharArray());
+			int index = baseUrl.LastIndexOfAny("/\\".ToCharArray());
 			// A base url with no slash is used whole as the directory, with "/" appended.
 			string absolutePath = (index == -1) ? baseUrl + "/" : baseUrl.Substring(0, index + 1);
 			string absoluteUrl = (url.ToLower().StartsWith(@"http://")) ? url : new Uri(new Uri(absolutePath), url).AbsoluteUri;
